@@ -1,7 +1,4 @@
 using System.Text.Json;
-using Windows.Win32;
-using Windows.Win32.NetworkManagement.WindowsFilteringPlatform;
-using Windows.Win32.Foundation;
 using System.Runtime.InteropServices;
 using Qualarix.AppFirewall.Core;
 

@@ -6,6 +6,6 @@ namespace Qualarix.Persistence;
 public sealed record JsonDocumentLoadResult<T>(
     JsonDocumentLoadStatus Status,
     T? Document,
-    string? QuarantinePath,
-    int? FileFormatVersion)
+    string? QuarantinePath = null,
+    int? FileFormatVersion = null)
     where T : class, IJsonDocument;

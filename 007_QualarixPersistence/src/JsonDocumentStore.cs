@@ -70,7 +70,7 @@ public sealed class JsonDocumentStore<T> where T : class, IJsonDocument
             IsWriteProtected = true;
             return new JsonDocumentLoadResult<T>(
                 JsonDocumentLoadStatus.WriteProtected, CreateDefaultDocument(),
-                sourceFormatVersion: sourceVersion);
+                FileFormatVersion: sourceVersion);
         }
 
         T? document;
@@ -92,7 +92,7 @@ public sealed class JsonDocumentStore<T> where T : class, IJsonDocument
         _options.Normalize?.Invoke(document);
         IsWriteProtected = false;
         return new JsonDocumentLoadResult<T>(
-            JsonDocumentLoadStatus.Loaded, document, sourceFormatVersion: sourceVersion);
+            JsonDocumentLoadStatus.Loaded, document, FileFormatVersion: sourceVersion);
     }
 
     /// <summary>保存当前文档.</summary>

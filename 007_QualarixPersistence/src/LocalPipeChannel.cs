@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
+using Qualarix.Persistence.Pipes;
 using Qualarix.Persistence.Properties;
 
 namespace Qualarix.Persistence;

@@ -6,12 +6,13 @@ public sealed record PeerVersionRequirement(
     string? DownloadUrl = null);
 
 /// <summary>
-/// DownloadUrl is non-nullable here, unlike the optional link on PeerVersionRequirement.
+/// A passing decision has neither Message nor DownloadUrl; a refusal has a Message and carries
+/// the requirement's optional link, so DownloadUrl may still be null.
 /// </summary>
 public sealed record PeerVersionDecision(
     bool Allowed,
-    string Message,
-    string DownloadUrl);
+    string? Message,
+    string? DownloadUrl);
 
 public sealed record ProductDataPreparation(
     bool PreviewDataReset,

@@ -1,4 +1,5 @@
 using System.Reflection;
+using Qualarix.Core.Identity;
 
 namespace Qualarix.Persistence;
 

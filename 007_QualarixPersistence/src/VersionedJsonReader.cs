@@ -1,5 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Nodes;
+// The versioned reader reports the same outcomes as JsonDocumentStore.Load.
+using VersionedJsonLoadStatus = Qualarix.Persistence.JsonDocumentLoadStatus;
 
 namespace Qualarix.Persistence;
 

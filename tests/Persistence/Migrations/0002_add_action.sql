@@ -1,0 +1,1 @@
+ALTER TABLE rule ADD COLUMN action TEXT NOT NULL DEFAULT 'allow';

@@ -7,8 +7,8 @@ namespace Qualarix.Design.Controls;
 
 /// <summary>
 /// Accesses WPF's private ListBox selection anchor, the item where Shift-range selection
-/// starts. WPF exposes neither the property nor a setter in framework references, so one
-/// NavigationView copy keeps one small reflection seam in one place instead.
+/// starts. WPF exposes neither the property nor a setter in framework references, so this
+/// copy, used by TreeListView, keeps one small reflection seam in one place instead.
 /// </summary>
 internal static class ListBoxSelectionAnchorAccessor
 {

@@ -51,18 +51,19 @@ public static class MessageWindow
 
         // The chrome title follows the owner or the main window, and the heading shows the message
         // title. An ownerless dialog stays topmost and appears in the taskbar so it cannot get
-        // lost.
+        // lost. A hidden owner cannot own it, so such a dialog counts as ownerless.
+        var visibleOwner = owner is { IsVisible: true } ? owner : null;
         var window = new AppWindow
         {
             Title = owner?.Title ?? Application.Current.MainWindow?.Title ?? title,
             SizeToContent = SizeToContent.WidthAndHeight,
             ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = owner is null,
-            WindowStartupLocation = owner is null
+            ShowInTaskbar = visibleOwner is null,
+            WindowStartupLocation = visibleOwner is null
                 ? WindowStartupLocation.CenterScreen
                 : WindowStartupLocation.CenterOwner,
-            Owner = owner is { IsVisible: true } ? owner : null,
-            Topmost = owner is null
+            Owner = visibleOwner,
+            Topmost = visibleOwner is null
         };
 
         // Only the primary button sets this. Closing with Esc, the close button or the caption

@@ -117,6 +117,8 @@ public static class ApplicationLog
                 $"ApplicationLog is already configured for '{_configuration.LogsDirectoryPath}'.");
         }
         _configuration = nextConfiguration;
+        // The runtime trace writes under this directory, so it can only start once it is known.
+        RuntimeTraceLogger.Attach();
     }
 
     /// <summary>写入包含更丰富细节的 DEBUG 消息。</summary>

@@ -15,7 +15,7 @@ public sealed record ChangeRecord(
 /// </summary>
 public sealed record ChangePlan(
     string Id, string SnapshotFingerprint, string RuleId,
-    RuleData Before, RuleEdit Desired, string RestoreId, bool EnabledOnly = false);
+    RuleData? Before, RuleEdit? Desired, string? RestoreId, bool EnabledOnly = false);
 
 public sealed record ProcessIdentity(
     int Pid, long StartTicks, string Path, string Signer, string Trust, string Attribution);

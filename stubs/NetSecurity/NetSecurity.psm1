@@ -19,15 +19,15 @@ function Read-Store {
     if (-not $path) { throw 'QUALARIX_NETSECURITY_FILE does not name the firewall store file.' }
     $store = if (Test-Path -LiteralPath $path) { Get-Content -LiteralPath $path -Raw | ConvertFrom-Json -AsHashtable } else { @{} }
     if (-not $store.rules) { $store.rules = @() }
-    if (-not $store.profiles) { $store.profiles = @() }
     $store.rules = [Collections.Generic.List[object]]@($store.rules)
-    # Windows always has these three profiles, NotConfigured where nothing was set locally.
-    foreach ($name in 'Domain', 'Private', 'Public') {
-        if (-not ($store.profiles | Where-Object { $_.name -eq $name })) {
-            $store.profiles += [ordered]@{ name = $name; enabled = 'NotConfigured'; defaultInboundAction = 'NotConfigured'
+    # Windows always has these three profiles, in this order, NotConfigured where nothing was set.
+    $store.profiles = @(foreach ($name in 'Domain', 'Private', 'Public') {
+        $seeded = @($store.profiles) | Where-Object { $_ -and $_.name -eq $name }
+        if ($seeded) { $seeded } else {
+            [ordered]@{ name = $name; enabled = 'NotConfigured'; defaultInboundAction = 'NotConfigured'
                 defaultOutboundAction = 'NotConfigured'; allowLocalFirewallRules = 'NotConfigured' }
         }
-    }
+    })
     $store
 }
 

@@ -68,7 +68,7 @@ namespace Qualarix.Framework.LiveData
                 _staging?.Cancel();
                 Generation generation = new(_load, ++_generations);
                 _staging = generation;
-                _status.Set(new PagedListStatus(PagedListState.Loading, generation: generation.Number));
+                _status.Set(new PagedListStatus(PagedListState.Loading, Generation: generation.Number));
                 _ = CountAsync(generation, _count);
             });
         }
@@ -133,7 +133,7 @@ namespace Qualarix.Framework.LiveData
             // Ready is reported only after the reset is published, so observers never see Ready
             // ahead of the new contents.
             AfterPublish(() => _status.Set(new PagedListStatus(PagedListState.Ready,
-                generation: generation.Number)));
+                Generation: generation.Number)));
             Pump(generation);
         }
 

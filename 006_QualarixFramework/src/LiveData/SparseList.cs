@@ -60,7 +60,8 @@ public sealed class SparseList<T>
     public static SparseList<T> CreateUnloaded(int count)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(count);
-        return new SparseList<T>(Gap(count));
+        // No zero-length hole: a zero count is the empty list, like InsertUnloaded returns itself.
+        return count == 0 ? Empty : new SparseList<T>(Gap(count));
     }
 
     public bool TryGetValue(int index, [MaybeNullWhen(false)] out T value)

@@ -180,9 +180,9 @@ public sealed class StreamListSource<T> : ListSource<T>
                 _staging = null;
         }
         // While a refresh is still staging, the current generation's completion does not set the
-        // status. This keeps Completed from showing during a pending refresh.
+        // status. This keeps Complete from showing during a pending refresh.
         if (_staging == null)
-            _status.Set(new StreamListStatus(error == null ? StreamListState.Completed : StreamListState.Failed, error));
+            _status.Set(new StreamListStatus(error == null ? StreamListState.Complete : StreamListState.Failed, error));
     }
 
     private sealed class Generation

@@ -1,6 +1,6 @@
 namespace Qualarix.Framework.LiveData;
 
-/// <summary>Tunable policy for <see cref="WriteBehindChannel{TOp}"/>. Defaults are safe for normal use;
+/// <summary>Tunable policy for <see cref="WriteBehind{TOp}"/>. Defaults are safe for normal use;
 /// every value is a performance/strategy dial, NOT an obligation to set.</summary>
 public sealed record WriteBehindOptions<TOp>
 {
@@ -21,7 +21,7 @@ public sealed record WriteBehindOptions<TOp>
   /// sink sees them. <see langword="null"/> (default) = no coalescing (the sink receives the ops as issued);
   /// the consumer keeps full backing control by supplying this instead of letting the channel decide. The
   /// channel invokes it once per batch with that batch's ops (in issue order) and hands the returned ops —
-  /// in the returned order — to the sink as a single <see cref="WriteBehindChannel{TOp}.IBatchSink.Sync"/>
+  /// in the returned order — to the sink as a single
   /// sink call. Domain logic is the consumer's: e.g. keep only the latest value per file, keep only the
   /// final state per add/remove pair, or drop an add for a value removed later in the batch. Both sides are
   /// <c>IReadOnlyList&lt;TOp&gt;</c>, so the function may return its input unchanged (no filtering), a

@@ -212,6 +212,14 @@ public sealed partial class DistancePriorityAdmissionQueue<TAdmission>
 
     private sealed partial class Waiter
     {
+        public Waiter(long ownerId, double distance, int completedUnits, long sequence)
+        {
+            OwnerId = ownerId;
+            Distance = distance;
+            CompletedUnits = completedUnits;
+            Sequence = sequence;
+        }
+
         public TaskCompletionSource<TAdmission> Completion { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public int CompletedUnits { get; }
         public double Distance { get; set; }

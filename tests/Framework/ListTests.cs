@@ -79,6 +79,20 @@ public class ListTests
     }
 
     [Fact]
+    public async Task PagedList_NegativeCount_ReachesErrorThroughTheExecutor_AndRestartRecovers()
+    {
+        await using var source = new PagedListSource<int>(_ => Task.FromResult(-1), (s, l, _) => Range(s, l));
+        var error = new TaskCompletionSource<Exception>();
+        source.Error += (_, e) => error.TrySetResult(e.Error);
+
+        source.Start();
+        Assert.IsType<ArgumentOutOfRangeException>(await error.Task.WaitAsync(Wait.Limit));
+        source.Restart(_ => Task.FromResult(3));
+        await Wait.Until(() => source.Status.Value.State == PagedListState.Ready && source.Current.IsFullyLoaded);
+        Assert.Equal([0, 1, 2], source.Current.ToArray());
+    }
+
+    [Fact]
     public async Task PagedList_RestartKeepsTheOldListUntilTheNewPagesLoad_AndReportsFailures()
     {
         var gate = new TaskCompletionSource();

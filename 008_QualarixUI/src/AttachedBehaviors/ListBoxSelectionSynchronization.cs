@@ -1280,7 +1280,8 @@ public static class ListBoxSelectionSynchronization
     private static string DescribeListBox(ListBox listBox)
     {
         var listBoxName = string.IsNullOrWhiteSpace(listBox.Name) ? "unnamed" : listBox.Name;
-        var ancestor = listBox.FindAncestorOrSelf<FrameworkElement>();
+        // The walk starts at the parent: from the ListBox itself it would only find the ListBox.
+        var ancestor = System.Windows.Media.VisualTreeHelper.GetParent(listBox).FindAncestorOrSelf<FrameworkElement>();
         var ancestorName = ancestor is not null && !string.IsNullOrWhiteSpace(ancestor.Name)
             ? ancestor.Name
             : ancestor?.GetType().Name ?? "none";

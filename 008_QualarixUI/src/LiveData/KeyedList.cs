@@ -19,7 +19,7 @@ namespace Qualarix.UI.LiveData;
 /// only the resulting changes reach Items, once per frame. A row keeps its LiveRow while its key
 /// stays, so selection and focus survive updates.
 /// </summary>
-public sealed class KeyedList<T> : ILiveList, IUIFrameWork, IDisposable
+public sealed class KeyedList<T> : IUIFrameWork, IDisposable
     where T : class
 {
     private readonly Func<T, string> _key;
@@ -49,7 +49,7 @@ public sealed class KeyedList<T> : ILiveList, IUIFrameWork, IDisposable
         _scheduler = UIFrameScheduler.For(Dispatcher.CurrentDispatcher);
         // The callback only queues this list; the changes are taken in Run on the UI thread.
         _subscription = _view.Subscribe(() => _scheduler.Schedule(this));
-        Items = new ReadOnlyObservableCollection<LiveRow<string, T>>(_rows);
+        Items = new LiveRows(_rows, _subscription);
         Insert(_subscription.Initial, 0, _subscription.Initial.Count);
     }
 
@@ -102,9 +102,6 @@ public sealed class KeyedList<T> : ILiveList, IUIFrameWork, IDisposable
         grid.Sorting += OnSorting;
         _grids.Add(grid);
     }
-
-    public void ReportViewport(int first, int count) =>
-        _subscription.Request(new ListDemand(first, first + count));
 
     public void Dispose()
     {
@@ -269,5 +266,16 @@ public sealed class KeyedList<T> : ILiveList, IUIFrameWork, IDisposable
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Items is what controls get as ItemsSource, so it is Items that LiveListViewport finds as
+    /// the ILiveList; the visible range becomes the subscription's demand.
+    /// </summary>
+    private sealed class LiveRows(ObservableCollection<LiveRow<string, T>> rows, ListSubscription<T> subscription)
+        : ReadOnlyObservableCollection<LiveRow<string, T>>(rows), ILiveList
+    {
+        public void ReportViewport(int first, int count) =>
+            subscription.Request(new ListDemand(first, first + count));
     }
 }

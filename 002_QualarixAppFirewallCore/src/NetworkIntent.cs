@@ -16,8 +16,9 @@ public sealed class NetworkIntent
     public string[] Programs { get; set; } = [];
 }
 
-public sealed class IntentDocument
+public sealed class IntentDocument : Qualarix.Persistence.IJsonDocument
 {
+    public int FormatVersion { get; set; } = 1;
     public List<NetworkIntent> Intents { get; set; } = [];
 }
 

@@ -55,7 +55,10 @@ public static class SignatureReader
         string signer = "";
         try
         {
+            // X509CertificateLoader reads no Authenticode signatures; this is the one call that does.
+#pragma warning disable SYSLIB0057
             signer = X509Certificate.CreateFromSignedFile(path).Subject;
+#pragma warning restore SYSLIB0057
         }
         catch (CryptographicException)
         {

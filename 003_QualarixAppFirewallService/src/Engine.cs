@@ -67,19 +67,22 @@ internal sealed partial class Engine : IAsyncDisposable
 	{
 		// Protected ACL without inheritance: only SYSTEM and administrators get full control;
 		// signed-in users can read and write data but cannot change the pipe's security.
-		PipeSecurity security = new();
-		security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-		security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+		// Off Windows pipes carry no ACL, so the pipe is created without one.
+		PipeSecurity? security = OperatingSystem.IsWindows() ? new() : null;
+		security?.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+		security?.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
 			PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-		security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+		security?.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
 			PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-		security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+		security?.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
 			PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes
 				| PipeAccessRights.WriteAttributes | PipeAccessRights.Synchronize,
 			System.Security.AccessControl.AccessControlType.Allow));
 		while (!_stop.IsCancellationRequested)
 		{
-			NamedPipeServerStream pipe = NamedPipeServerStreamAcl.Create(
+			NamedPipeServerStream pipe = security is null ? new("Qualarix.AppFirewall.Service.v1", PipeDirection.InOut,
+				NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous)
+				: NamedPipeServerStreamAcl.Create(
 				"Qualarix.AppFirewall.Service.v1", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
 				PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
 			try
@@ -116,7 +119,7 @@ internal sealed partial class Engine : IAsyncDisposable
 	/// Unauthorized callers get status without observations or totals; every other method assumes
 	/// the caller is authorized.
 	/// </summary>
-	private async Task<object> HandleAsync(RpcRequest request, Dictionary<string, ChangePlan> plans, bool authorized)
+	internal async Task<object> HandleAsync(RpcRequest request, Dictionary<string, ChangePlan> plans, bool authorized)
 	{
 		CancellationToken token = _stop.Token;
 		switch (request.Method)
@@ -612,7 +615,7 @@ internal sealed partial class Engine : IAsyncDisposable
 		// mid-write leaves records that reconciliation at load can examine.
 		ChangeRecord[] prepared = [.. changes.Select(change => new ChangeRecord(
 			Guid.NewGuid().ToString("N"), DateTimeOffset.UtcNow, "prepared",
-			change.Id, change.Before, change.Edit, null, ""))];
+			change.Id, change.Before, change.Edit, null, "", null, change.EnabledOnly))];
 		foreach (ChangeRecord record in prepared)
 			await _journal.SaveChangeAsync(record, CancellationToken.None).ConfigureAwait(false);
 		try

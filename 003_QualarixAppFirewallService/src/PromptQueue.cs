@@ -8,8 +8,11 @@ internal sealed class NewProgramWatcher
 {
     private readonly HashSet<string> _known = new(StringComparer.OrdinalIgnoreCase);
     private readonly Lock _gate = new();
+    // Without a Windows folder (off Windows the call gives "") nothing lies under it; the bare
+    // separator would otherwise put every absolute path there.
     private static readonly string WindowsDirectory =
-        Environment.GetFolderPath(Environment.SpecialFolder.Windows).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        Environment.GetFolderPath(Environment.SpecialFolder.Windows) is { Length: > 0 } windows
+            ? windows.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar : "\0";
 
     public void Load(IEnumerable<string> keys)
     {

@@ -92,11 +92,11 @@ int32_t QueryFullProcessImageNameW(void *handle, uint32_t flags, wchar16 *buffer
     return 1;
 }
 
-/* Boot time as .NET computes it for Process.StartTime: wall clock minus time since boot. */
+/* Boot time as .NET computes it for Process.StartTime: the coarse wall clock minus time since boot. */
 static uint64_t boot_filetime(void)
 {
     struct timespec now, since;
-    clock_gettime(CLOCK_REALTIME, &now);
+    clock_gettime(CLOCK_REALTIME_COARSE, &now);
     clock_gettime(CLOCK_BOOTTIME, &since);
     int64_t ns = ((int64_t)now.tv_sec - since.tv_sec) * 1000000000LL + (now.tv_nsec - since.tv_nsec);
     return FILETIME_UNIX_EPOCH + (uint64_t)(ns / 100);

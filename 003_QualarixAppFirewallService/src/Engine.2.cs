@@ -55,7 +55,8 @@ internal sealed partial class Engine
 					}
 					catch (Exception exception) when (!_stop.IsCancellationRequested)
 					{
-						response = new RpcResponse(request.Id ?? "", false, default, exception.Message);
+						// A default JsonElement cannot be written, so a failure carries a JSON null.
+						response = new RpcResponse(request.Id ?? "", false, DataJson.Element(null), exception.Message);
 					}
 					await PipeWire.WriteAsync(pipe, response, _stop.Token).ConfigureAwait(false);
 				}

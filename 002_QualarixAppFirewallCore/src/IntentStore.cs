@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using Qualarix.AppFirewall.Core;
 using Qualarix.Persistence;
 
@@ -20,7 +22,9 @@ public static class IntentStore
 
     private static readonly JsonDocumentStore<IntentDocument> Store = new(
         Path.Combine(Layout.DataDirectory, "intents.json"),
-        (System.Text.Json.Serialization.Metadata.JsonTypeInfo<IntentDocument>)DataJson.Options.GetTypeInfo(typeof(IntentDocument)),
+        // A copy of DataJson's format that carries its resolver, as type metadata needs one.
+        (JsonTypeInfo<IntentDocument>)new JsonSerializerOptions(DataJson.Options) { TypeInfoResolver = new DefaultJsonTypeInfoResolver() }
+            .GetTypeInfo(typeof(IntentDocument)),
         new JsonDocumentStoreOptions<IntentDocument>(() => new IntentDocument()));
 
     public static string FilePath => Store.FilePath;

@@ -24,6 +24,16 @@ public sealed class CaptureTests : IDisposable
 
     private async Task<long> BlockedAsync(Engine engine) => (await StatusAsync(engine)).Capture.Blocked;
 
+    /// <summary>
+    /// Ask mode is reported as overridden once the maintenance loop's first read of the rules is
+    /// in (no profile blocks here), so that read can no longer replace a later snapshot.
+    /// </summary>
+    private async Task AskModeStartedAsync(Engine engine)
+    {
+        await engine.StartAsync();
+        await ServiceSandbox.Until(async () => (await StatusAsync(engine)).Settings.AskModeError.Length > 0);
+    }
+
     [Fact]
     public async Task BlockedConnectionIsJournaledCountedAndNamedByItsFilter()
     {
@@ -57,7 +67,7 @@ public sealed class CaptureTests : IDisposable
         using Process sleeper = Process.Start("sleep", "60");
         string program = new FileInfo("/proc/" + sleeper.Id + "/exe").LinkTarget!;
         await using Engine engine = new();
-        await engine.StartAsync();
+        await AskModeStartedAsync(engine);
         // An enabled outbound rule covers wget, so its block is not asked about.
         await _sandbox.Call<BatchResult>(engine, "batch", new BatchRequest([
             new FirewallChange("wget", null, ServiceSandbox.Edit("Wget", "/usr/bin/wget"))]));
@@ -89,7 +99,7 @@ public sealed class CaptureTests : IDisposable
     {
         new ServiceState { AskMode = new AskModeState { Since = DateTimeOffset.UtcNow } }.Save();
         await using Engine engine = new();
-        await engine.StartAsync();
+        await AskModeStartedAsync(engine);
         _sandbox.Block("/usr/bin/curl", ServiceSandbox.Remote());
         await ServiceSandbox.Until(async () => await BlockedAsync(engine) == 1);
         Assert.Single((await _sandbox.Call<PromptsResponse>(engine, "prompts", new PromptsRequest(-1))).Prompts);

@@ -281,9 +281,9 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
             if(!await ServiceClient.StartServiceAsync(token)) return;
             var deadline = DateTimeOffset.UtcNow + TimeSpan.FromMinutes(1);
             await PollStatusAsync(token);
-            // After the service is started it can take a while to register. Polling repeats every
-            // 500 ms while the service is still reported missing, and gives up after one minute.
-            while(_serviceError is ServiceUnavailableException { Problem: ServiceProblem.Missing }) {
+            // After the service is started it can take a while to answer. Polling repeats every
+            // 500 ms while the service is still reported not running, and gives up after one minute.
+            while(_serviceError is ServiceUnavailableException { Problem: ServiceProblem.NotRunning }) {
                 if(DateTimeOffset.UtcNow > deadline)
                     throw new IOException(Qualarix.AppFirewall.Properties.Resources.ServiceStartNoResponse);
                 await Task.Delay(TimeSpan.FromMilliseconds(500), token);
@@ -986,8 +986,10 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
             return added;
         }, token);
         if(additions.Count == 0) return;
-        await CommitChangesAsync([.. additions.SelectMany(item =>
-            IntentExpansion.Append(item.Intent, item.Sids))], token);
+        // The service takes at most 80 changes a batch.
+        FirewallChange[] changes = [.. additions.SelectMany(item => IntentExpansion.Append(item.Intent, item.Sids))];
+        foreach(var chunk in changes.Chunk(80))
+            await CommitChangesAsync(chunk, token);
         // This saves the in-memory document, assuming Append records the new SIDs on the shared
         // folder intents.
         var document = _intents;

@@ -36,7 +36,7 @@ namespace Qualarix.AppFirewall
                 // The service is running here, so Start Service has nothing to act on, and the
                 // only thing to report is missing write permission.
                 return live.CanChange ? null : new ServiceNotice(
-                    BannerSeverity.Info,
+                    BannerSeverity.Informational,
                     Resources.ReadOnlyTitle,
                     Resources.AdminRequired,
                     CanStartService: false);

@@ -148,7 +148,7 @@ internal sealed partial class TrayHost(Application app)
             try
             {
                 status = await _writer.RequestAsync<StatusResponse>(
-                    "status", new StatusRequest(BypassCache: false), _stop.Token);
+                    "status", new StatusRequest(Live: false), _stop.Token);
                 if (!status.CanChange)
                 {
                     Exit();
@@ -284,7 +284,7 @@ internal sealed partial class TrayHost(Application app)
         {
             window.UpdateLayout();
             double height = window.ActualHeight > 0 ? window.ActualHeight : 240;
-            window.Left = work.Right - window.Width - 12;
+            window.Left = work.Right - window.ActualWidth - 12;
             window.Top = Math.Max(work.Top, bottom - height);
             bottom -= height + 8;
         }

@@ -8,7 +8,7 @@ namespace Qualarix.AppFirewall;
 internal sealed record ViewInputs(
     NetworkIntent[] Intents, ProgramUsage[] Programs, DomainActivity[] Domains, BlockedEvent[] Blocked,
     StatusResponse? Live, ChangeRecord[] Changes, RuleSnapshot? Rules, string Query, bool ServiceReady,
-    string DetailPath, ProgramHistoryResponse? Detail)
+    string? DetailPath, ProgramHistoryResponse? Detail)
 {
     /// <summary>
     /// With no live status yet received, ask mode reads as off rather than unknown.

@@ -8,6 +8,11 @@ namespace Qualarix.AppFirewall;
 internal sealed partial class TrayHost
 {
     private readonly FirewallStore _firewall = new();
+    /// <summary>
+    /// Keys decided on but not yet answered: the service still lists them, and a poll meanwhile
+    /// must not open their window again.
+    /// </summary>
+    private readonly HashSet<string> _answering = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Answers the service for a prompt window the user decided on. Allow once asks for a
@@ -24,6 +29,7 @@ internal sealed partial class TrayHost
             _windows.Remove(key);
             Arrange();
         }
+        _answering.Add(key);
         try
         {
             if (decision == PromptDecision.AllowOnce)
@@ -51,6 +57,10 @@ internal sealed partial class TrayHost
         catch (Exception ex)
         {
             MessageWindow.Show(Properties.Resources.OperationFailed, ex.Message);
+        }
+        finally
+        {
+            _answering.Remove(key);
         }
     }
 }

@@ -222,7 +222,7 @@ internal sealed partial class TrayHost(Application app)
         foreach (Prompt prompt in prompts)
         {
             string key = PromptKey(prompt);
-            if (_windows.ContainsKey(key))
+            if (_windows.ContainsKey(key) || _answering.Contains(key))
             {
                 continue;
             }

@@ -48,8 +48,8 @@ internal static class ViewBuilder {
 		var sample = new Dictionary<string, (long Blocked, long Allowed)>(StringComparer.OrdinalIgnoreCase);
 		foreach(var total in live?.Totals ?? []) {
 			sample[total.Path] = (total.Blocked, total.Allowed);
-			// Totals name packages by SID, which is no key of the list: such an entry only feeds
-			// the live rates.
+			// A total whose key is no file path has nothing to allow or block: it only feeds the
+			// live rates.
 			if(!entries.TryGetValue(total.Path, out var entry))
 				entries[total.Path] = entry = new UsageEntry(total.Path,
 					Path.IsPathFullyQualified(total.Path) ? "program" : "");
@@ -111,7 +111,7 @@ internal static class ViewBuilder {
 		ProgramRow[] programs = [.. cards.Values.Where(card => Matches(card.Title, card.Target))];
 
 		RateRow[] rates = [.. input.Programs.Where(program => program.Rate.Length > 0)
-			.Select(program => new RateRow(program.Key, Name(program.Kind, program.Key, intents), program.Rate))];
+			.Select(program => new RateRow(program.Key, Name(program.Kind, program.Key), program.Rate))];
 
 		var recent = input.Live?.Recent ?? [];
 		ConnectionRow[] connections = [.. Connections(input.Blocked.Select(blocked => blocked.Event).Concat(recent))
@@ -168,12 +168,10 @@ internal static class ViewBuilder {
 				Display.Target(item), Display.Result(item)))
 			.DistinctBy(row => row.Key);
 
-	static string Name(string kind, string key, NetworkIntent[] intents) => kind switch {
+	static string Name(string kind, string key) => kind switch {
 		IntentKind.Program => ProgramInfoCache.Program(key).Name,
 		IntentKind.Package => ProgramInfoCache.Package(key).Name,
-		// A package SID: the package intent that made rules for it knows its name.
-		_ => intents.FirstOrDefault(intent => intent.Kind == IntentKind.Package
-			&& intent.Programs.Contains(key, StringComparer.OrdinalIgnoreCase))?.Title ?? key,
+		_ => key,
 	};
 
 	/// <summary>

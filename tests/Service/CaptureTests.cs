@@ -64,8 +64,11 @@ public sealed class CaptureTests : IDisposable
     public async Task AskModeBlocksBecomePromptsAndAllowOnceLastsWhileTheProgramRuns()
     {
         new ServiceState { AskMode = new AskModeState { Since = DateTimeOffset.UtcNow } }.Save();
-        using Process sleeper = Process.Start("sleep", "60");
-        string program = new FileInfo("/proc/" + sleeper.Id + "/exe").LinkTarget!;
+        // A copy of sleep of this test's own, so no other process on the machine runs the program.
+        string program = Path.Combine(_sandbox.Folder.FullName, "sleeper");
+        File.Copy("/bin/sleep", program);
+        File.SetUnixFileMode(program, File.GetUnixFileMode("/bin/sleep"));
+        using Process sleeper = Process.Start(program, "60");
         await using Engine engine = new();
         await AskModeStartedAsync(engine);
         // An enabled outbound rule covers wget, so its block is not asked about.

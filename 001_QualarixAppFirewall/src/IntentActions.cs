@@ -26,7 +26,7 @@ public static class IntentActions {
 			// deletes its rule.
 			foreach(var id in current?.RuleIds ?? [])
 				if(snapshot.Rules.FirstOrDefault(rule => rule.Editable && rule.Id == id) is { } rule)
-					changes.Add(new FirewallChange(id, rule, null!));
+					changes.Add(new FirewallChange(id, rule, null));
 			NetworkIntent? intent = null;
 			if(allow is { } value) {
 				string[] programs = kind switch {

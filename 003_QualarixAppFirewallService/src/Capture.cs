@@ -130,17 +130,7 @@ internal sealed class Capture : IAsyncDisposable
         {
             if (on && _dns is null)
             {
-                TraceObserver dns = TraceObserver.Dns(Enqueue);
-                try
-                {
-                    dns.Start();
-                    _dns = dns;
-                }
-                catch (Exception exception)
-                {
-                    dns.Dispose();
-                    _error = exception.Message;
-                }
+                _dns = Open(TraceObserver.Dns(Enqueue));
             }
             else if (!on && _dns is not null)
             {
@@ -175,17 +165,23 @@ internal sealed class Capture : IAsyncDisposable
         lock (_gate)
         {
             if (_traffic is not null) return;
-            TraceObserver traffic = TraceObserver.Traffic(Enqueue);
-            try
-            {
-                traffic.Start();
-                _traffic = traffic;
-            }
-            catch (Exception exception)
-            {
-                traffic.Dispose();
-                _error = exception.Message;
-            }
+            _traffic = Open(TraceObserver.Traffic(Enqueue));
+        }
+    }
+
+    // A trace that cannot start is disposed and its failure kept for Status.Error.
+    private TraceObserver? Open(TraceObserver observer)
+    {
+        try
+        {
+            observer.Start();
+            return observer;
+        }
+        catch (Exception exception)
+        {
+            observer.Dispose();
+            _error = exception.Message;
+            return null;
         }
     }
 

@@ -63,8 +63,8 @@ public sealed class KeyedList<T> : IUIFrameWork, IDisposable
     {
         ArgumentNullException.ThrowIfNull(items);
 
-        // Failures surface through the store's Error event; the caller does not wait for the
-        // rows, which arrive with the next frame.
+        // The caller does not wait for the rows, which arrive with the next frame. A failed load
+        // ends only the task discarded here, so the rows stay as they were.
         _ = _store.LoadAsync(items);
     }
 

@@ -953,8 +953,9 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
             Warning = warning
         };
         // Firewall rules are committed before the intent is saved. RemoveAll guards against the id
-        // already being present in the reloaded file.
-        await CommitChangesAsync(IntentExpansion.Append(intent, programs), token);
+        // already being present in the reloaded file. The service takes at most 80 changes a batch.
+        foreach(var chunk in IntentExpansion.Append(intent, programs).Chunk(80))
+            await CommitChangesAsync(chunk, token);
         _intents = await Task.Run(() => {
             var document = IntentStore.Load();
             document.Intents.RemoveAll(item => item.Id == intent.Id);

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Windows;
+using System.Windows.Documents;
 using System.Windows.Markup;
 
 namespace Qualarix.Design.Localization;
@@ -28,7 +29,9 @@ public static class ApplicationCulture
         var language = XmlLanguage.GetLanguage(culture.IetfLanguageTag);
         FrameworkElement.LanguageProperty.OverrideMetadata(
             typeof(FrameworkElement), new FrameworkPropertyMetadata(language));
+        // FrameworkContentElement registers metadata of its own for Language, so the override goes
+        // to TextElement, the base of the content elements that show text.
         FrameworkContentElement.LanguageProperty.OverrideMetadata(
-            typeof(FrameworkContentElement), new FrameworkPropertyMetadata(language));
+            typeof(TextElement), new FrameworkPropertyMetadata(language));
     }
 }

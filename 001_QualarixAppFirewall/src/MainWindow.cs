@@ -953,9 +953,8 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
             Warning = warning
         };
         // Firewall rules are committed before the intent is saved. RemoveAll guards against the id
-        // already being present in the reloaded file. The service takes at most 80 changes a batch.
-        foreach(var chunk in IntentExpansion.Append(intent, programs).Chunk(80))
-            await CommitChangesAsync(chunk, token);
+        // already being present in the reloaded file.
+        await CommitChangesAsync(IntentExpansion.Append(intent, programs), token);
         _intents = await Task.Run(() => {
             var document = IntentStore.Load();
             document.Intents.RemoveAll(item => item.Id == intent.Id);
@@ -987,10 +986,8 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
             return added;
         }, token);
         if(additions.Count == 0) return;
-        // The service takes at most 80 changes a batch.
-        FirewallChange[] changes = [.. additions.SelectMany(item => IntentExpansion.Append(item.Intent, item.Sids))];
-        foreach(var chunk in changes.Chunk(80))
-            await CommitChangesAsync(chunk, token);
+        await CommitChangesAsync([.. additions.SelectMany(item =>
+            IntentExpansion.Append(item.Intent, item.Sids))], token);
         // This saves the in-memory document, assuming Append records the new SIDs on the shared
         // folder intents.
         var document = _intents;
@@ -1014,8 +1011,11 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
         await ReadRulesAsync(token);
     }
 
-    Task CommitChangesAsync(FirewallChange[] changes, CancellationToken token) =>
-        _service.RequestAsync<BatchResult>("batch", new BatchRequest(changes), token)!;
+    // The service takes at most 80 changes a batch, so a folder's rules go in several.
+    async Task CommitChangesAsync(FirewallChange[] changes, CancellationToken token) {
+        foreach(var chunk in changes.Chunk(80))
+            await _service.RequestAsync<BatchResult>("batch", new BatchRequest(chunk), token);
+    }
 
     /// <summary>
     /// Closing is cancelled first and the window is hidden while in-flight work drains, then Close

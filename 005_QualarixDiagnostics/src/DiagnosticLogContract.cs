@@ -149,8 +149,10 @@ internal static class DiagnosticLogContract
             return false;
         }
 
+        // The last "-process" is the marker: a producer token such as "processor" may hold the
+        // same text, while the process id and session fields after the marker cannot.
         const string sessionStartPrefix = "-process";
-        int sessionStartMarkerIndex = remaining.IndexOf(
+        int sessionStartMarkerIndex = remaining.LastIndexOf(
             sessionStartPrefix.AsSpan(),
             StringComparison.Ordinal);
         if (sessionStartMarkerIndex <= 0)

@@ -25,6 +25,12 @@ public class DiagnosticLogContractTests
         Assert.True(DiagnosticLogContract.TryParseFileName(
             ValidName.Replace(".log", "_012.log"), DiagnosticLogContract.Interaction, out parsed));
         Assert.Equal(12, parsed.SegmentIndex);
+
+        // A producer token that holds "process" is read back whole.
+        Assert.True(DiagnosticLogContract.TryParseFileName(
+            DiagnosticLogContract.CreateFileName(DiagnosticLogContract.Interaction, "processor", SessionStart, 42, SessionId),
+            DiagnosticLogContract.Interaction, out parsed));
+        Assert.Equal("processor", parsed.ProducerToken);
     }
 
     [Theory]

@@ -73,6 +73,45 @@ public class KeyedStoreTests
     }
 
     [Fact]
+    public async Task FullRefresh_LandingAfterANewerRefreshOfSomeKeys_KeepsWhatThatOneRead()
+    {
+        await using var store = NewStore();
+        await store.LoadAsync([new Item("a", 1), new Item("b", 1)]);
+        var started = new TaskCompletionSource();
+        var read = new TaskCompletionSource<IEnumerable<Item>>();
+        var refresh = store.RefreshAsync(_ => { started.SetResult(); return read.Task; });
+        await started.Task.WaitAsync(Wait.Limit);
+
+        await store.RefreshAsync(["a"], _ => Task.FromResult<IEnumerable<Item>>([new Item("a", 7)]));
+        read.SetResult([new Item("a", 1), new Item("b", 2)]);
+        await refresh.WaitAsync(Wait.Limit);
+
+        Assert.Equal((7, 2), (store.Current.Items["a"].Rank, store.Current.Items["b"].Rank));
+    }
+
+    [Fact]
+    public async Task Edit_OfAnAbsentKey_OrOfOneARefreshDeletes_LeavesItAbsentAndCompletes()
+    {
+        // Writes wait for FlushAsync, so the refresh lands while the edit of "a" is pending.
+        await using var store = new KeyedStore<string, Item, string>(item => item.Id, new KeyedStoreOptions<string, Item, string>
+        {
+            Persist = (_, _) => Task.CompletedTask,
+            Write = new WriteBehindOptions<string> { Delay = TimeSpan.FromHours(1), MaxDelay = TimeSpan.FromHours(1) },
+        });
+        await store.LoadAsync([new Item("a", 1)]);
+
+        var absent = store.Edit("x", item => item with { Rank = 2 }, "op");
+        var deleted = store.Edit("a", item => item with { Rank = 3 }, "op");
+        await Task.WhenAll(absent.Applied, deleted.Applied).WaitAsync(Wait.Limit);
+        await store.RefreshAsync(_ => Task.FromResult<IEnumerable<Item>>([new Item("b", 1)])).WaitAsync(Wait.Limit);
+        await store.FlushAsync().WaitAsync(Wait.Limit);
+
+        await Task.WhenAll(absent.Durable, deleted.Durable).WaitAsync(Wait.Limit);
+        await store.WhenIdleAsync();
+        Assert.Equal(["b"], store.Current.Items.Keys);
+    }
+
+    [Fact]
     public async Task ConfirmAsync_RemovesThenUpserts_WithoutWriting()
     {
         var writes = 0;
@@ -147,9 +186,10 @@ public class KeyedStoreTests
         using var draft = store.CreateDraft();
 
         draft.Edit("a", item => item with { Rank = 5 });
-        draft.Edit("n", _ => new Item("n", 2));
+        // An edit is written for an existing record, so an absent key stays absent.
+        draft.Edit("n", item => item with { Rank = 2 });
         await store.WhenIdleAsync();
-        Assert.Equal(2, draft.Current.Count);
+        Assert.Equal(new Item("a", 5), Assert.Single(draft.Current.Items).Value);
 
         draft.Discard();
         await store.WhenIdleAsync();
@@ -167,12 +207,13 @@ public class KeyedStoreTests
             Write = new WriteBehindOptions<string> { Delay = TimeSpan.FromHours(1), MaxDelay = TimeSpan.FromHours(1) },
         });
 
-        var edit = store.Edit("a", _ => new Item("a", 1), "insert");
+        await store.LoadAsync([new Item("a", 1)]);
+        var edit = store.Edit("a", item => item with { Rank = 2 }, "update");
         await edit.Applied.WaitAsync(Wait.Limit);
         Assert.False(edit.Durable.IsCompleted);
 
         await store.FlushAsync().WaitAsync(Wait.Limit);
-        Assert.Equal(["insert"], written);
+        Assert.Equal(["update"], written);
         await edit.Durable.WaitAsync(Wait.Limit);
     }
 

@@ -12,15 +12,15 @@ public class ListTests
     public async Task Subscription_TakesPublishedChanges_AndAResetReplacesWhatIsPending()
     {
         await using var store = new KeyedStore<string, Item, string>(item => item.Id);
-        await store.LoadAsync([new Item("a", 1)]);
-        await using var view = new KeyedView<string, Item>(store, item => item.Id);
+        await store.LoadAsync([new Item("a", 1), new Item("b", -1), new Item("c", -1)]);
+        await using var view = new KeyedView<string, Item>(store, item => item.Id, filter: item => item.Rank >= 0);
         await store.WhenIdleAsync();
         await view.WhenIdleAsync();
         var signals = 0;
         using var subscription = view.Subscribe(() => Interlocked.Increment(ref signals));
         Assert.Equal(1, subscription.Initial.Count);
 
-        await store.Edit("b", _ => new Item("b", 1)).Applied.WaitAsync(Wait.Limit);
+        await store.Edit("b", item => item with { Rank = 1 }).Applied.WaitAsync(Wait.Limit);
         await view.WhenIdleAsync();
         Assert.True(subscription.TryTake(out var changes));
         Assert.Equal((ListChangeKind.Insert, 1), (Assert.Single(changes).Kind, changes[0].Index));
@@ -28,9 +28,9 @@ public class ListTests
         Assert.False(subscription.TryTake(out _));
 
         // Not taken yet: the insert is pending when the filter change rebuilds the list.
-        await store.Edit("c", _ => new Item("c", 1)).Applied.WaitAsync(Wait.Limit);
+        await store.Edit("c", item => item with { Rank = 1 }).Applied.WaitAsync(Wait.Limit);
         await view.WhenIdleAsync();
-        view.SetFilter(item => item.Id != "a");
+        view.SetFilter(item => item.Rank >= 0 && item.Id != "a");
         await view.WhenIdleAsync();
         Assert.True(subscription.TryTake(out changes));
         var reset = Assert.Single(changes);
@@ -59,6 +59,24 @@ public class ListTests
         Assert.Equal(200, source.Current[200]);
         Assert.False(source.Current.IsLoaded(150));
         Assert.Equal([0, 200], loads);
+    }
+
+    [Fact]
+    public async Task PagedList_DisposedWhileAPageLoads_StartsNoFurtherLoads()
+    {
+        var loads = 0;
+        var source = new PagedListSource<int>(_ => Task.FromResult(10), async (s, l, token) =>
+        {
+            Interlocked.Increment(ref loads);
+            await Task.Delay(Timeout.Infinite, token);
+            return [];
+        });
+        source.Start();
+        await Wait.Until(() => Volatile.Read(ref loads) == 1);
+
+        await source.DisposeAsync();
+        await Task.Delay(200);
+        Assert.Equal(1, Volatile.Read(ref loads));
     }
 
     [Fact]

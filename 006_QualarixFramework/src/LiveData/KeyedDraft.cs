@@ -140,16 +140,16 @@ public sealed class KeyedDraft<TKey, T, TOp> : IKeyedSource<TKey, T>, IDisposabl
     private static Func<T, T?> Compose(List<Func<T, T?>> edits) => value =>
     {
         T? next = value;
-        foreach (var edit in edits) next = edit(next!);
+        foreach (var edit in edits) if (next is not null) next = edit(next);
         return next;
     };
 
     private void Recompute(TKey key, T? storeValue)
     {
-        // Like the store, an absent key reaches the edits as null, so an edit can create it.
+        // Like the store, an absent key skips the edits, which are written for existing records.
         var next = storeValue;
         if (_edits.TryGetValue(key, out var edits))
-            foreach (var edit in edits) next = edit(next!);
+            foreach (var edit in edits) if (next is not null) next = edit(next);
 
         _visible ??= _published.Items.ToBuilder();
         var visible = _visible.GetValueOrDefault(key);

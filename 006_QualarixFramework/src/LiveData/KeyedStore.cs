@@ -343,7 +343,7 @@ public sealed class KeyedStore<TKey, T, TOp> : IKeyedSource<TKey, T>, IAsyncDisp
             var final = _confirmed.GetValueOrDefault( key );
 
             foreach ( var edit in edits.Where( pending => pending.Id == id ) ) {
-                final = edit.Change( final );
+                if ( final is not null ) final = edit.Change( final );
             }
 
             edits.RemoveAll( pending => pending.Id == id );
@@ -365,12 +365,17 @@ public sealed class KeyedStore<TKey, T, TOp> : IKeyedSource<TKey, T>, IAsyncDisp
         if ( ticket <= _appliedFullTicket ) return;
         _appliedFullTicket = ticket;
 
-        // 取全量会清掉可能是陈旧的分键令牌: 重建之后它们必须重新说话, 别再拿老数字挡掉新读取.
-        _keyTicket.Clear();
-
         var incoming = new Dictionary<TKey, T?>( _confirmed.Comparer );
 
         foreach ( var item in items ) incoming[_key( item )] = item;
+
+        // 取全量会清掉比它早开始的分键令牌: 重建之后它们必须重新说话, 别再拿老数字挡掉新读取.
+        // 比它晚开始的分键读取已经落地 => 那些键读到的更新, 留着.
+        foreach ( var (key, keyTicket) in _keyTicket.ToArray() ) {
+            if ( keyTicket <= ticket ) _keyTicket.Remove( key );
+            else if ( _confirmed.TryGetValue( key, out var current ) ) incoming[key] = current;
+            else incoming.Remove( key );
+        }
 
         // 读取开始之前落库的 => 以这次读取为准; 读取开始之后才落库的 => 留着本地值, 不会在发布时变回去.
         foreach ( var (key, at) in _confirmedAt.ToArray() ) {
@@ -491,12 +496,13 @@ public sealed class KeyedStore<TKey, T, TOp> : IKeyedSource<TKey, T>, IAsyncDisp
 
     private void Recompute( TKey key ) {
         // The visible value is always the confirmed value with every pending change replayed in
-        // order. A null result means the key is absent.
+        // order. A null result means the key is absent. A change is written for an existing
+        // record, so on an absent key (never there, or deleted meanwhile) it is skipped.
         var next = _confirmed.GetValueOrDefault( key );
 
         if ( _pending.TryGetValue( key, out var edits ) ) {
             foreach ( var edit in edits ) {
-                next = edit.Change( next );
+                if ( next is not null ) next = edit.Change( next );
             }
         }
 

@@ -81,6 +81,9 @@ namespace Qualarix.Framework.LiveData
                 _disposed = true;
                 _current?.Cancel();
                 _staging?.Cancel();
+                // Both are dropped, so a cancelled page load finds no generation left to pump.
+                _current = null;
+                _staging = null;
             });
             return base.DisposeAsync();
         }

@@ -229,8 +229,8 @@ internal sealed partial class Engine : IAsyncDisposable
 		}
 	}
 	/// <summary>
-	/// All rule writes go through this one-at-a-time gate; callers must not nest it, as the
-	/// semaphore is not reentrant.
+	/// All rule writes, and the periodic reread, go through this one-at-a-time gate; callers must
+	/// not nest it, as the semaphore is not reentrant.
 	/// </summary>
 	private async Task<T> Serialized<T>(Func<Task<T>> action, CancellationToken token)
 	{
@@ -453,7 +453,10 @@ internal sealed partial class Engine : IAsyncDisposable
 				if (DateTimeOffset.UtcNow < nextConfiguration) continue;
 				try
 				{
-					RuleSnapshot snapshot = await _firewall.ReadAsync(_stop.Token).ConfigureAwait(false);
+					// The reread waits at the write gate, so it cannot end after, and overwrite, a
+					// batch or settings change that was still running when it began.
+					RuleSnapshot snapshot = await Serialized(() => _firewall.ReadAsync(_stop.Token), _stop.Token)
+						.ConfigureAwait(false);
 					_rules = snapshot;
 					_askModeError = _state.AskMode is null ? "" : AskMode.Verify(snapshot);
 					nextConfiguration = DateTimeOffset.UtcNow.AddMinutes(5);
@@ -618,13 +621,13 @@ internal sealed partial class Engine : IAsyncDisposable
 			change.Id, change.Before, change.Edit, null, "", null, change.EnabledOnly))];
 		foreach (ChangeRecord record in prepared)
 			await _journal.SaveChangeAsync(record, CancellationToken.None).ConfigureAwait(false);
+		List<ChangeRecord> applied = [];
 		try
 		{
 			// The whole batch goes to the firewall in one call; records are only marked "applied"
 			// after each rule is read back and matches its edit.
 			RuleSnapshot after = await _firewall.ApplyManyAsync(changes, CancellationToken.None).ConfigureAwait(false);
 			_rules = after;
-			List<ChangeRecord> applied = [];
 			for (int index = 0; index < changes.Length; index++)
 			{
 				FirewallChange change = changes[index];
@@ -641,7 +644,8 @@ internal sealed partial class Engine : IAsyncDisposable
 		}
 		catch (Exception exception)
 		{
-			foreach (ChangeRecord record in prepared)
+			// Records already read back and journaled as applied stay so; only the rest are uncertain.
+			foreach (ChangeRecord record in prepared.Skip(applied.Count))
 			{
 				ChangeRecord failed = record with { State = "uncertain", Error = exception.Message };
 				await _journal.SaveChangeAsync(failed, CancellationToken.None).ConfigureAwait(false);

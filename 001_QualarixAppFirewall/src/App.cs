@@ -153,9 +153,12 @@ public sealed class ServiceClient : IServiceClient, IAsyncDisposable {
 				id, method, DataJson.Element(data)), token);
 			var response = await PipeWire.ReadAsync<RpcResponse>(_pipe!, token);
 			// Each request carries a fresh id; a reply with another id belongs to an earlier
-			// exchange, so the stream is out of step.
-			if (response.Id != id)
+			// exchange, so the stream is out of step and the connection is dropped.
+			if (response.Id != id) {
+				_pipe?.Dispose();
+				_pipe = null;
 				throw new IOException(Properties.Resources.ServiceResponseGenerationMismatch);
+			}
 			if (!response.Success)
 				throw new IOException(response.Error);
 			return response.Data.Deserialize<T>(DataJson.Options)

@@ -59,9 +59,9 @@ public sealed record ProgramCard(string Key, string Kind, string Title,
 }
 
 /// <summary>
-/// Section 0 with rank int.MaxValue sorts a heading after every section-0 program of lower rank.
+/// A heading takes its own section with the lowest rank, so it sorts above that section's programs.
 /// </summary>
-public sealed record ProgramSection(int Number, string Heading) : ProgramRow($"#{Number}", 0, int.MaxValue, Heading);
+public sealed record ProgramSection(int Number, string Heading) : ProgramRow($"#{Number}", Number, long.MinValue, Heading);
 
 public sealed record DomainRow(string Domain, long Count, DateTimeOffset At, string LastSeen)
 {

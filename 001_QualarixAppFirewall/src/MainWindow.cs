@@ -924,9 +924,11 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
             _intentsRead = DateTimeOffset.UtcNow;
             _intents = await Task.Run(IntentStore.Load);
         } catch(IOException) {
-            // A failed load leaves an empty intent list instead of stale data, then rethrows so
-            // GuardAsync shows the error.
+            // A failed load leaves an empty intent list instead of stale data, and clears the read
+            // time so the next refresh reads the file again, then rethrows so GuardAsync shows the
+            // error.
             _intents = new();
+            _intentsRead = DateTimeOffset.MinValue;
             throw;
         } finally { Render(); }
     }

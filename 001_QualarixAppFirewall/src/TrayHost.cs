@@ -208,7 +208,8 @@ internal sealed partial class TrayHost(Application app)
     }
 
     /// <summary>
-    /// Closes windows whose prompt the service no longer lists, then opens one window per new key.
+    /// Closes windows whose prompt the service no longer lists, restacking the rest, then opens one
+    /// window per new key.
     /// Duplicate keys in the list reuse the first window.
     /// </summary>
     private void Show(Prompt[] prompts, Dictionary<string, ProgramInfo> infos)
@@ -218,6 +219,7 @@ internal sealed partial class TrayHost(Application app)
         {
             _windows.Remove(pair.Key);
             pair.Value.Withdraw();
+            Arrange();
         }
         foreach (Prompt prompt in prompts)
         {

@@ -89,7 +89,9 @@ public static class Assist
         }
         else
         {
+            // The cached box goes with the clip, so turning clipping on again rebuilds it.
             border.Child?.ClearValue(UIElement.ClipProperty);
+            border.Child?.ClearValue(ContentClipProperty);
         }
     }
 
@@ -249,7 +251,7 @@ public static class Assist
 
             // Bottom is applied only when the menu has no placement of its own, so one set in
             // markup or style wins.
-            if (contextMenu.ReadLocalValue(ContextMenu.PlacementProperty) == DependencyProperty.UnsetValue) contextMenu.Placement = PlacementMode.Bottom;
+            if (DependencyPropertyHelper.GetValueSource(contextMenu, ContextMenu.PlacementProperty).BaseValueSource == BaseValueSource.Default) contextMenu.Placement = PlacementMode.Bottom;
 
             contextMenu.IsOpen = true;
         }

@@ -72,6 +72,11 @@ public class Dialog : ContentControl
     private Button? _secondaryButton;
     private Button? _closeButton;
     private TaskCompletionSource<DialogChoice>? _completion;
+    /// <summary>
+    /// True while the primary action or a Closing handler runs; a dialog shown from either goes
+    /// on top of this one instead of waiting for it in the window's queue.
+    /// </summary>
+    private bool _deciding;
     private UIElement? _surface;
     private ScaleTransform? _scale;
 
@@ -206,11 +211,13 @@ public class Dialog : ContentControl
         }
 
         // Count 1 of 1 lets only one dialog per window be shown at a time; the rest wait here in
-        // call order.
+        // call order. One shown from the shown dialog's own handler would wait for it forever,
+        // so it skips the queue.
         var queue = Queues.GetValue(owner, _ => new SemaphoreSlim(1, 1));
+        var nested = appWindow.DialogHost?.Children.OfType<Dialog>().Any(dialog => dialog._deciding) == true;
         // If the token fires while waiting, this throws before the try, so the semaphore is not
         // released for a slot that was never taken.
-        await queue.WaitAsync(cancellationToken);
+        if (!nested) await queue.WaitAsync(cancellationToken);
         try
         {
             // Cancellation is marshalled to the UI thread and resolves as None without raising
@@ -225,7 +232,7 @@ public class Dialog : ContentControl
         {
             // Releasing here lets the next queued dialog on this window appear, even when the show
             // ended with an exception.
-            queue.Release();
+            if (!nested) queue.Release();
         }
     }
 
@@ -264,7 +271,15 @@ public class Dialog : ContentControl
         var args = new DialogClosingEventArgs(choice);
         // Escape, the secondary button and the close button all go through here, so a Closing
         // handler can veto any of them.
-        Closing?.Invoke(this, args);
+        _deciding = true;
+        try
+        {
+            Closing?.Invoke(this, args);
+        }
+        finally
+        {
+            _deciding = false;
+        }
         if (!args.Cancel)
         {
             _completion.TrySetResult(choice);
@@ -469,6 +484,7 @@ public class Dialog : ContentControl
         // The whole dialog is disabled while the action runs, so the buttons cannot be clicked
         // again and no second choice can start.
         IsEnabled = false;
+        _deciding = true;
         try
         {
             // On false the dialog stays open; the finally re-enables it.
@@ -486,6 +502,7 @@ public class Dialog : ContentControl
         finally
         {
             IsEnabled = true;
+            _deciding = false;
         }
     }
 

@@ -514,7 +514,8 @@ public class TreeListView : ListView
 
         var state = new VisibleNode(level);
         _visible.Add(node, state);
-        node.PropertyChanged += OnNodePropertyChanged;
+        // Weak, as for the roots, so nodes that outlive the view do not keep the control alive.
+        PropertyChangedEventManager.AddHandler(node, OnNodePropertyChanged, string.Empty);
         _rows.Insert(index, node);
 
         return 1 + (node.IsExpanded ? Open(node, state, index) : 0);
@@ -528,7 +529,7 @@ public class TreeListView : ListView
         if (children is INotifyCollectionChanged notifying)
         {
             _observedChildren[children] = node;
-            notifying.CollectionChanged += OnChildrenChanged;
+            CollectionChangedEventManager.AddHandler(notifying, OnChildrenChanged);
         }
 
         var index = nodeIndex + 1;
@@ -553,7 +554,7 @@ public class TreeListView : ListView
         if (state.OpenChildren is INotifyCollectionChanged notifying)
         {
             _observedChildren.Remove(state.OpenChildren);
-            notifying.CollectionChanged -= OnChildrenChanged;
+            CollectionChangedEventManager.RemoveHandler(notifying, OnChildrenChanged);
         }
         state.OpenChildren = null;
     }
@@ -586,7 +587,7 @@ public class TreeListView : ListView
         {
             var node = _rows[i];
             ReleaseChildren(_visible[node]);
-            node.PropertyChanged -= OnNodePropertyChanged;
+            PropertyChangedEventManager.RemoveHandler(node, OnNodePropertyChanged, string.Empty);
             _visible.Remove(node);
             _rows.RemoveAt(i);
         }

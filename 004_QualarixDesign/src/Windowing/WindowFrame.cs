@@ -68,7 +68,8 @@ internal static class WindowFrame
         var margins = acrylic ? Margins.ExtendToClientArea() : Margins.None();
         _ = DwmExtendFrameIntoClientArea(handle, ref margins);
 
-        var backdrop = acrylic ? 2 : 1;
+        // DWMSBT_TRANSIENTWINDOW (3) is the acrylic backdrop; DWMSBT_NONE (1) is none.
+        var backdrop = acrylic ? 3 : 1;
         _ = DwmSetWindowAttribute(
             handle, DwmWindowAttribute.SystemBackdropType, ref backdrop, sizeof(int));
 

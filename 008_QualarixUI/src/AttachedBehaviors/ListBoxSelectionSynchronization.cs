@@ -866,14 +866,16 @@ public static class ListBoxSelectionSynchronization
     /// </summary>
     private static void Collection_CollectionChanged(ListBox listBox, NotifyCollectionChangedEventArgs e)
     {
-        if (GetIsUpdating(listBox))
-        {
-            return;
-        }
-
+        // Marshalled before IsUpdating is read, as a dependency property can be read only on the
+        // UI thread.
         if (!listBox.Dispatcher.CheckAccess())
         {
             listBox.Dispatcher.BeginInvoke(DispatcherPriority.Background, () => Collection_CollectionChanged(listBox, e));
+            return;
+        }
+
+        if (GetIsUpdating(listBox))
+        {
             return;
         }
 

@@ -280,8 +280,8 @@ internal sealed class Capture : IAsyncDisposable
                 _totals.Clear();
                 _epoch = DateTimeOffset.UtcNow.UtcTicks;
             }
-            (long b, long a) = _totals.GetValueOrDefault(key);
-            _totals[key] = blocked ? (b + 1, a) : (b, a + 1);
+            (long blocks, long allows) = _totals.GetValueOrDefault(key);
+            _totals[key] = blocked ? (blocks + 1, allows) : (blocks, allows + 1);
         }
     }
 

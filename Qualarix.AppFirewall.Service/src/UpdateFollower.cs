@@ -50,13 +50,13 @@ internal sealed class UpdateFollower
             .ToArray();
 
         // Finds the next free occurrence for each rule name. For example, ids with name "app" and
-        // occurrences 0 and 2 give foldedIds["app"] = 3, so new rules start at "app-3" and leave
+        // occurrences 0 and 2 give nextOccurrence["app"] = 3, so new rules start at "app-3" and leave
         // gaps unfilled.
-        Dictionary<string, int> foldedIds = new(StringComparer.Ordinal);
+        Dictionary<string, int> nextOccurrence = new(StringComparer.Ordinal);
         foreach (RuleData rule in rules)
         {
             (string name, int occurrence) = Parse(rule.Id);
-            foldedIds[name] = Math.Max(foldedIds.GetValueOrDefault(name), occurrence + 1);
+            nextOccurrence[name] = Math.Max(nextOccurrence.GetValueOrDefault(name), occurrence + 1);
         }
 
         List<FirewallChange> changes = [];
@@ -87,7 +87,7 @@ internal sealed class UpdateFollower
                 RuleEdit definition = RuleEdit.From(rule) with { Program = sibling };
                 definition.Validate();
                 // Each covered path gets its own occurrence, never the same `-{rule}-0`.
-                changes.Add(new FirewallChange(IntentExpansion.RuleId(name, foldedIds[name]++), null, definition, false));
+                changes.Add(new FirewallChange(IntentExpansion.RuleId(name, nextOccurrence[name]++), null, definition, false));
                 // Stops after 80 changes. Siblings not reached are neither covered nor refused by
                 // this call.
                 if (changes.Count == 80)

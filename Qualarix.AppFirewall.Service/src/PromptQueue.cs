@@ -1,120 +1,166 @@
-using System.Runtime.InteropServices;
+using System.Collections.Concurrent;
+using System.Text.Json;
 using Qualarix.AppFirewall.Core;
 
 namespace Qualarix.AppFirewall.Service;
 
-// Tracks the executables seen so far and decides which newly seen ones are worth a notification.
-internal sealed class NewProgramWatcher
+internal sealed class PromptQueue
 {
-    private readonly HashSet<string> _known = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Lock _gate = new();
-    // Without a Windows folder (off Windows the call gives "") nothing lies under it; the bare
-    // separator would otherwise put every absolute path there.
-    private static readonly string WindowsDirectory =
-        Environment.GetFolderPath(Environment.SpecialFolder.Windows) is { Length: > 0 } windows
-            ? windows.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar : "\0";
-
-    public void Load(IEnumerable<string> keys)
-    {
-        using var _ = _gate.EnterScope();
-        _known.UnionWith(keys);
-    }
-
     /// <summary>
-    /// Packaged apps key by family name so every executable in a package counts as one program;
-    /// others key by full path.
+    /// New programs beyond 64 pending prompts are dropped; repeats of already pending ones still
+    /// update.
     /// </summary>
-    public static string Key(string path) =>
-        PackageIdentity.FamilyNameFromPath(path) is { Length: > 0 } family ? family : path;
+    private const int Limit = 64;
+    private readonly Lock _lock = new();
+    private readonly Dictionary<string, Prompt> _pending = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _dismissed = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<(long Version, NewProgram Program)> _news = [];
+    private TaskCompletionSource _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private long _version;
 
-    // Decides one observation: the key and whether to notify. Known keys, images under the Windows directory,
-    // the app's own shell and service, and a denied policy check all stay quiet.
-    public (string? Key, bool Notify) Observe(string path, Func<bool> notifyAllowed)
+    public static string Key(Prompt prompt) =>
+        prompt.PackageSid.Length > 0 ? prompt.PackageSid : prompt.Path;
+
+    public void Offer(Prompt prompt)
     {
-        // Relative or empty paths get no key and never notify.
-        if (!Path.IsPathFullyQualified(path))
+        var key = Key(prompt);
+        TaskCompletionSource? notify = null;
+        lock (_lock)
         {
-            return (null, false);
-        }
-
-        var key = Key(path);
-        // Add returns false for a key already present, so each program is reported once even when
-        // observed from several threads.
-        lock (_gate)
-        {
-            if (!_known.Add(key))
+            // Later-dismissed keys stay silent until Clear.
+            if (_dismissed.Contains(key))
             {
-                return (null, false);
+                return;
+            }
+
+            if (_pending.TryGetValue(key, out var existing))
+            {
+                // A repeat keeps First and the queue order, bumps Attempts and takes the newest
+                // endpoint, without waking waiters.
+                _pending[key] = existing with
+                {
+                    Last = prompt.Last,
+                    Attempts = existing.Attempts + 1,
+                    RemoteAddress = prompt.RemoteAddress,
+                    RemotePort = prompt.RemotePort,
+                    Protocol = prompt.Protocol
+                };
+            }
+            else if (_pending.Count < Limit)
+            {
+                _pending[key] = prompt;
+                notify = Changed();
             }
         }
 
-        // The policy callback runs last and only for genuinely new keys outside the Windows
-        // directory and the app's own binaries.
-        var notify = !path.StartsWith(WindowsDirectory, StringComparison.OrdinalIgnoreCase)
-            && !path.Equals(ServiceIdentity.ShellPath, StringComparison.OrdinalIgnoreCase)
-            && !path.Equals(ServiceIdentity.ServicePath, StringComparison.OrdinalIgnoreCase)
-            && notifyAllowed();
-        return (key, notify);
+        // Completed outside the lock; continuations run asynchronously, so no waiter executes
+        // while the lock is held.
+        notify?.TrySetResult();
     }
 
-    // Adds keys in bulk; returns the non-empty ones nobody had seen before.
-    public string[] Seed(IEnumerable<string> keys)
+    public Prompt? Find(string key)
     {
-        using var _ = _gate.EnterScope();
-        // Empty keys are neither added nor returned.
-        return keys.Where(key => key.Length > 0 && _known.Add(key)).ToArray();
+        lock (_lock)
+        {
+            return _pending.GetValueOrDefault(key);
+        }
     }
-}
 
-// Reads a process image path and creation time from a pid; empty path means gone or access denied.
-internal static class ProcessSnapshot
-{
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern nint OpenProcess(uint access, bool inherit, int pid);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool QueryFullProcessImageNameW(nint process, uint flags, [Out] char[] name, ref int size);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetProcessTimes(nint process, out long creation, out long exit, out long kernel, out long user);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(nint handle);
-
-    public static (string Path, long CreatedTicks) Read(int pid)
+    public Prompt[] Snapshot()
     {
-        if (pid <= 0)
+        lock (_lock)
         {
-            return ("", 0);
+            return [.. _pending.Values.OrderBy(prompt => prompt.First)];
+        }
+    }
+
+    public async Task<PromptsResponse> WaitAsync(long since, TimeSpan timeout, CancellationToken token)
+    {
+        Task waiter;
+        lock (_lock)
+        {
+            // A caller behind the current version gets an answer at once without waiting.
+            if (_version != since) return Current(since);
+            waiter = _changed.Task;
         }
 
-        // Query-limited access is enough for the image name and times and is granted for more
-        // processes than full query access.
-        var process = OpenProcess(0x1000, false, pid); // query-limited access
-        if (process == 0)
+        // Wakes on a change, the timeout or cancellation; a timeout returns the unchanged state
+        // with the same version.
+        await Task.WhenAny(waiter, Task.Delay(timeout, token)).ConfigureAwait(false);
+        token.ThrowIfCancellationRequested();
+        lock (_lock)
         {
-            return ("", 0);
+            return Current(since);
         }
+    }
 
-        try
+    public void AddNews(NewProgram item)
+    {
+        TaskCompletionSource notify;
+        lock (_lock)
         {
-            var name = new char[1024];
-            var size = name.Length;
-            if (!QueryFullProcessImageNameW(process, 0, name, ref size))
+            // News is tagged with the bumped version, so since=3 returns items recorded at version
+            // 4 and later; only the last 20 are kept.
+            notify = Changed();
+            _news.Add((_version, item));
+            if (_news.Count > 20)
             {
-                return ("", 0);
+                _news.RemoveAt(0);
+            }
+        }
+
+        notify.TrySetResult();
+    }
+
+    public void Dismiss(string key, bool later)
+    {
+        TaskCompletionSource? notify = null;
+        lock (_lock)
+        {
+            if (_pending.Remove(key))
+            {
+                notify = Changed();
             }
 
-            // Creation time falls back to 0 when unavailable while the path is still returned.
-            var created = GetProcessTimes(process, out var filetime, out _, out _, out _)
-                ? DateTime.FromFileTimeUtc(filetime).Ticks
-                : 0L;
-            // size is updated to the written character count, excluding the terminator.
-            return (new string(name, 0, size), created);
+            if (later)
+            {
+                // A key can be marked for later even when no prompt is pending.
+                _dismissed.Add(key);
+            }
         }
-        finally
-        {
-            CloseHandle(process);
-        }
+
+        notify?.TrySetResult();
     }
+
+    public void Clear()
+    {
+        TaskCompletionSource? notify = null;
+        lock (_lock)
+        {
+            if (_pending.Count > 0)
+            {
+                notify = Changed();
+            }
+
+            _pending.Clear();
+            _dismissed.Clear();
+        }
+
+        notify?.TrySetResult();
+    }
+
+    private TaskCompletionSource Changed()
+    {
+        // Swaps in a fresh completion source under the lock; the old one is returned for
+        // completion after release.
+        _version++;
+        var notify = _changed;
+        _changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        return notify;
+    }
+
+    private PromptsResponse Current(long since) =>
+        new(_version,
+            [.. _pending.Values.OrderBy(prompt => prompt.First)],
+            since < 0 ? [] : _news.Where(news => news.Version > since).Select(news => news.Program).ToArray());
 }

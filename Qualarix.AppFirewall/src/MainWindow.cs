@@ -156,7 +156,7 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
         // Only a WM_COPYDATA payload tagged 1 is taken as a program path. The size is in bytes of
         // UTF-16 including the terminator, so anything of 2 bytes or less holds no characters, and
         // the 64 KiB cap bounds what is read from the sender's memory.
-        if(data.Data != 1 || data.Size is <= 2 or > 65_536) return default;
+        if(data.Data != App.OpenProgramData || data.Size is <= 2 or > 65_536) return default;
         // Size / 2 - 1 converts the byte count to UTF-16 characters and drops the trailing null,
         // e.g. 42 bytes gives 20 characters.
         var path = Marshal.PtrToStringUni(data.Pointer, data.Size / 2 - 1)!;

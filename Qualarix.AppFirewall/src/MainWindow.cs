@@ -783,13 +783,13 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
                 // own are pre-allowed. Programs inside a folder that has an intent are also
                 // skipped. Rows with no path are kept only when their id is a package family name.
                 return (await SystemUsage.ReadAsync(now.AddDays(-30), now, token)).Rows
-                    .Select(row => row.Path.Length > 0 ? ("program", row.Path)
-                        : PackageIdentity.IsFamilyName(row.Id) ? ("package", row.Id) : ("", ""))
-                    .Where(item => item.Item1.Length > 0
-                        && (item.Item1 == "package" || File.Exists(item.Item2)))
-                    .Where(item => ViewBuilder.TargetIntent(intents, item.Item1, item.Item2) is null
-                        && (item.Item1 != "program"
-                            || ViewBuilder.FolderCovering(intents, item.Item2) is null))
+                    .Select(row => row.Path.Length > 0 ? (Kind: "program", Target: row.Path)
+                        : PackageIdentity.IsFamilyName(row.Id) ? (Kind: "package", Target: row.Id) : (Kind: "", Target: ""))
+                    .Where(item => item.Kind.Length > 0
+                        && (item.Kind == "package" || File.Exists(item.Target)))
+                    .Where(item => ViewBuilder.TargetIntent(intents, item.Kind, item.Target) is null
+                        && (item.Kind != "program"
+                            || ViewBuilder.FolderCovering(intents, item.Target) is null))
                     .Distinct().ToArray();
             }, token), snapshot, token);
         }
@@ -799,7 +799,7 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
         EnsureTray();
     }
 
-    async Task AllowAllAsync(ValueTuple<string, string>[] targets, RuleSnapshot snapshot, CancellationToken token) {
+    async Task AllowAllAsync((string Kind, string Target)[] targets, RuleSnapshot snapshot, CancellationToken token) {
         // Targets are sent in batches of 80. Each batch's intents are saved only after its
         // firewall changes succeed, so a failure part way leaves the earlier batches both applied
         // and recorded.

@@ -156,7 +156,7 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
         // Only a WM_COPYDATA payload tagged 1 is taken as a program path. The size is in bytes of
         // UTF-16 including the terminator, so anything of 2 bytes or less holds no characters, and
         // the 64 KiB cap bounds what is read from the sender's memory.
-        if(data.Data != 1 || data.Size is <= 2 or > 65_536) return default;
+        if(data.Data != App.OpenProgramData || data.Size is <= 2 or > 65_536) return default;
         // Size / 2 - 1 converts the byte count to UTF-16 characters and drops the trailing null,
         // e.g. 42 bytes gives 20 characters.
         var path = Marshal.PtrToStringUni(data.Pointer, data.Size / 2 - 1)!;
@@ -783,13 +783,13 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
                 // own are pre-allowed. Programs inside a folder that has an intent are also
                 // skipped. Rows with no path are kept only when their id is a package family name.
                 return (await SystemUsage.ReadAsync(now.AddDays(-30), now, token)).Rows
-                    .Select(row => row.Path.Length > 0 ? ("program", row.Path)
-                        : PackageIdentity.IsFamilyName(row.Id) ? ("package", row.Id) : ("", ""))
-                    .Where(item => item.Item1.Length > 0
-                        && (item.Item1 == "package" || File.Exists(item.Item2)))
-                    .Where(item => ViewBuilder.TargetIntent(intents, item.Item1, item.Item2) is null
-                        && (item.Item1 != "program"
-                            || ViewBuilder.FolderCovering(intents, item.Item2) is null))
+                    .Select(row => row.Path.Length > 0 ? (Kind: "program", Target: row.Path)
+                        : PackageIdentity.IsFamilyName(row.Id) ? (Kind: "package", Target: row.Id) : (Kind: "", Target: ""))
+                    .Where(item => item.Kind.Length > 0
+                        && (item.Kind == "package" || File.Exists(item.Target)))
+                    .Where(item => ViewBuilder.TargetIntent(intents, item.Kind, item.Target) is null
+                        && (item.Kind != "program"
+                            || ViewBuilder.FolderCovering(intents, item.Target) is null))
                     .Distinct().ToArray();
             }, token), snapshot, token);
         }
@@ -799,7 +799,7 @@ public partial class MainWindow: Qualarix.Design.Windowing.AppWindow {
         EnsureTray();
     }
 
-    async Task AllowAllAsync(ValueTuple<string, string>[] targets, RuleSnapshot snapshot, CancellationToken token) {
+    async Task AllowAllAsync((string Kind, string Target)[] targets, RuleSnapshot snapshot, CancellationToken token) {
         // Targets are sent in batches of 80. Each batch's intents are saved only after its
         // firewall changes succeed, so a failure part way leaves the earlier batches both applied
         // and recorded.

@@ -34,7 +34,7 @@ internal static class WindowFrame
         // Caption and border colour attributes need Windows 11, build 22000.
         if (!IsFrameColorSupported) return;
 
-        var captionColor = -2;
+        var captionColor = DwmColorNone;
         _ = DwmSetWindowAttribute(handle, DwmWindowAttribute.CaptionColor, ref captionColor, sizeof(int));
         UseSystemBorder(window);
     }
@@ -69,7 +69,7 @@ internal static class WindowFrame
         _ = DwmExtendFrameIntoClientArea(handle, ref margins);
 
         // DWMSBT_TRANSIENTWINDOW (3) is the acrylic backdrop; DWMSBT_NONE (1) is none.
-        var backdrop = acrylic ? 3 : 1;
+        var backdrop = (int)(acrylic ? SystemBackdropType.TransientWindow : SystemBackdropType.None);
         _ = DwmSetWindowAttribute(
             handle, DwmWindowAttribute.SystemBackdropType, ref backdrop, sizeof(int));
 
@@ -101,7 +101,7 @@ internal static class WindowFrame
         var handle = new WindowInteropHelper(window).Handle;
         if (handle == IntPtr.Zero) return;
 
-        var borderColor = -1;
+        var borderColor = DwmColorDefault;
         _ = DwmSetWindowAttribute(handle, DwmWindowAttribute.BorderColor, ref borderColor, sizeof(int));
     }
 }

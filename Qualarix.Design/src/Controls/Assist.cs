@@ -237,9 +237,9 @@ public static class Assist
 
         // Removing first keeps repeated true values from opening the menu twice per click; the
         // method-group delegates compare equal, so removal works.
-        button.Click -= (RoutedEventHandler)OpenMenu;
+        button.Click -= OpenMenu;
 
-        if ((bool)e.NewValue) button.Click += (RoutedEventHandler)OpenMenu;
+        if ((bool)e.NewValue) button.Click += OpenMenu;
     }
 
     private static void OpenMenu(object sender, RoutedEventArgs e)

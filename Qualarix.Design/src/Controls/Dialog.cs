@@ -396,7 +396,7 @@ public class Dialog : ContentControl
 
         // Focus is captured before the dialog is added so it can be restored once the dialog is
         // removed.
-        var focusBefore = Keyboard.FocusedElement as IInputElement;
+        var focusBefore = Keyboard.FocusedElement;
 
         var task = _completion.Task;
         // This is subscribed before Add, so the Loaded raised by adding it to the host is caught.

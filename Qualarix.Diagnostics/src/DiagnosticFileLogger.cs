@@ -151,7 +151,7 @@ internal static class DiagnosticFileLogger
         // Only a format-version-1, segment-0 name owned by this process's producer token is
         // accepted, so one process never writes into another producer's files.
         if (!DiagnosticLogContract.TryParseFileName(Path.GetFileName(logFilePath), category, out DiagnosticLogFileName parsedFileName) ||
-            parsedFileName.FormatVersion != 1 ||
+            parsedFileName.FormatVersion != DiagnosticLogContract.CurrentLogFormatVersion ||
             !string.Equals(parsedFileName.ProducerToken, DiagnosticLogPaths.GetProducerToken(), StringComparison.Ordinal) ||
             parsedFileName.SegmentIndex != 0)
         {
@@ -170,7 +170,7 @@ internal static class DiagnosticFileLogger
                 category,
                 maxRetainedLogFiles,
                 maxCategoryBytes,
-                maxLogFileBytes * 4);
+                maxLogFileBytes * DiagnosticLogContract.MaximumSegmentCountPerSession);
         }
 
         DiagnosticAsyncSinkMonitor monitor = new(logFilePath);
@@ -187,7 +187,7 @@ internal static class DiagnosticFileLogger
                         buffered: true,
                         rollOnFileSizeLimit: true,
                         flushToDiskInterval: TimeSpan.FromSeconds(1),
-                        retainedFileCountLimit: 4,
+                        retainedFileCountLimit: DiagnosticLogContract.MaximumSegmentCountPerSession,
                         encoding: DiagnosticLogContract.TextEncoding),
                 bufferSize: AsyncBufferSize,
                 blockWhenFull: false,
@@ -217,7 +217,7 @@ internal static class DiagnosticFileLogger
                 .EnumerateFiles($"{category.FileNameCategoryToken}-format-version*.log", SearchOption.TopDirectoryOnly)
                 .Where(file =>
                     DiagnosticLogContract.TryParseFileName(file.Name, category, out DiagnosticLogFileName parsedFile)
-                    && parsedFile.FormatVersion <= 1)
+                    && parsedFile.FormatVersion <= DiagnosticLogContract.CurrentLogFormatVersion)
                 .OrderByDescending(static file => file.LastWriteTimeUtc)
                 .ToArray();
 
@@ -225,7 +225,7 @@ internal static class DiagnosticFileLogger
             // 6 older files.
             int filesBoundedBySetup = Math.Max(
                 0,
-                maxRetainedLogFiles - 4);
+                maxRetainedLogFiles - DiagnosticLogContract.MaximumSegmentCountPerSession);
             // The byte budget likewise excludes the session reservation; e.g. 100 MB category, 4 ×
             // 10 MB segments leaves 60 MB for older files.
             long sizeBudget = Math.Max(0, maxCategoryBytes - reservedSessionBytes);

@@ -151,11 +151,11 @@ internal static class DiagnosticLogContract
 
         // The last "-process" is the marker: a producer token such as "processor" may hold the
         // same text, while the process id and session fields after the marker cannot.
-        const string sessionStartPrefix = "-process";
-        int sessionStartMarkerIndex = remaining.LastIndexOf(
-            sessionStartPrefix.AsSpan(),
+        const string processMarker = "-process";
+        int processMarkerIndex = remaining.LastIndexOf(
+            processMarker.AsSpan(),
             StringComparison.Ordinal);
-        if (sessionStartMarkerIndex <= 0)
+        if (processMarkerIndex <= 0)
         {
             return false;
         }
@@ -164,7 +164,7 @@ internal static class DiagnosticLogContract
         // producer token is found by counting back from "-process" rather than by searching for a
         // hyphen, because producer tokens may themselves contain hyphens.
         const int fileStampLength = 20;
-        ReadOnlySpan<char> producerAndTimestamp = remaining[..sessionStartMarkerIndex];
+        ReadOnlySpan<char> producerAndTimestamp = remaining[..processMarkerIndex];
         int producerSeparatorIndex = producerAndTimestamp.Length -
             fileStampLength - 1;
         // The separator must sit after "producer-" with at least one character between them, so an
@@ -191,7 +191,7 @@ internal static class DiagnosticLogContract
         }
 
         ReadOnlySpan<char> processAndSession = remaining[
-            (sessionStartMarkerIndex + sessionStartPrefix.Length)..];
+            (processMarkerIndex + processMarker.Length)..];
         const string sessionMarker = "-session";
         int sessionMarkerIndex = processAndSession.IndexOf(
             sessionMarker.AsSpan(),
@@ -272,22 +272,22 @@ internal static class DiagnosticLogContract
         ReadOnlySpan<char> remaining = fileName.AsSpan(
             versionPrefix.Length,
             fileName.Length - versionPrefix.Length - suffix.Length);
-        const string sessionStartPrefix = "-process";
-        int sessionStartMarkerIndex = remaining.IndexOf(
-            sessionStartPrefix.AsSpan(),
+        const string processMarker = "-process";
+        int processMarkerIndex = remaining.IndexOf(
+            processMarker.AsSpan(),
             StringComparison.Ordinal);
         // Here the whole span before "-process" must be the file stamp, so a name that does carry
         // a producer fails this check.
-        if (sessionStartMarkerIndex <= 0 ||
+        if (processMarkerIndex <= 0 ||
             !DiagnosticTimestamp.TryParseFileStamp(
-                remaining[..sessionStartMarkerIndex],
+                remaining[..processMarkerIndex],
                 out _))
         {
             return false;
         }
 
         ReadOnlySpan<char> processAndSession = remaining[
-            (sessionStartMarkerIndex + sessionStartPrefix.Length)..];
+            (processMarkerIndex + processMarker.Length)..];
         const string sessionMarker = "-session";
         int sessionMarkerIndex = processAndSession.IndexOf(
             sessionMarker.AsSpan(),

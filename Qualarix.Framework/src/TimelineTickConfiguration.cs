@@ -5,13 +5,13 @@ namespace Qualarix.Framework
         /// <summary>
         /// For example, 2 seconds with 4 minor ticks gives 0.5 seconds.
         /// </summary>
-        public double MinorIntervalSeconds => MajorTicksPerMajorSafe > 0
-            ? MajorIntervalSeconds / MajorTicksPerMajorSafe
+        public double MinorIntervalSeconds => MinorTicksPerMajorSafe > 0
+            ? MajorIntervalSeconds / MinorTicksPerMajorSafe
             : MajorIntervalSeconds;
 
         /// <summary>
         /// Counts of zero or less become one, so division never uses zero.
         /// </summary>
-        private int MajorTicksPerMajorSafe => MinorTicksPerMajor <= 0 ? 1 : MinorTicksPerMajor;
+        private int MinorTicksPerMajorSafe => MinorTicksPerMajor <= 0 ? 1 : MinorTicksPerMajor;
     }
 }

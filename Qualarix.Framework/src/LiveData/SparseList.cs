@@ -614,26 +614,26 @@ public sealed class SparseList<T>
             return left;
         }
 
-        (Node? prefix, T[]? penultimate, int penultimateLength) = RemoveLast(left);
-        (T[]? secondValue, int secondLength, Node? suffix) = RemoveFirst(right);
+        (Node? prefix, T[]? last, int lastLength) = RemoveLast(left);
+        (T[]? first, int firstLength, Node? suffix) = RemoveFirst(right);
         // Two adjacent holes are fused into one node whose length is their sum. Hole nodes are
         // never capped at MaxChunk, so a long unloaded run costs a single node and no array.
-        if (penultimate == null && secondValue == null)
+        if (last == null && first == null)
         {
-            return Join(prefix, null, penultimateLength + secondLength, suffix);
+            return Join(prefix, null, lastLength + firstLength, suffix);
         }
 
-        if (penultimate != null && secondValue != null)
+        if (last != null && first != null)
         {
-            int total = penultimateLength + secondLength;
+            int total = lastLength + firstLength;
             // Loaded neighbours are merged only when one of them is under MinChunk (16). This
             // keeps repeated small edits from leaving many tiny chunks. Two chunks that are both
             // at least 16 long stay separate.
-            if (penultimateLength < MinChunk || secondLength < MinChunk)
+            if (lastLength < MinChunk || firstLength < MinChunk)
             {
                 T[] merged = new T[total];
-                penultimate.CopyTo(merged, 0);
-                secondValue.CopyTo(merged, penultimateLength);
+                last.CopyTo(merged, 0);
+                first.CopyTo(merged, lastLength);
                 if (total <= MaxChunk)
                 {
                     return Join(prefix, merged, total, suffix);
@@ -646,7 +646,7 @@ public sealed class SparseList<T>
             }
         }
 
-        return Join(prefix, penultimate, penultimateLength, Join(null, secondValue, secondLength, suffix));
+        return Join(prefix, last, lastLength, Join(null, first, firstLength, suffix));
     }
 
     private static (Node? Remaining, T[]? Value, int Length) RemoveLast(Node node)

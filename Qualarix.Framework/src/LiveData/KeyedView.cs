@@ -76,12 +76,12 @@ public sealed class KeyedView<TKey, T> : ListSource<T>, IKeyedObserver<TKey, T>,
         // Old is looked up by its own sort position, so the working list must still hold old
         // exactly as sorted.
         bool wasIn = old is not null && Included(old), isIn = value is not null && Included(value);
-        SparseList<T> differenceSource = Working;
+        SparseList<T> working = Working;
         if (wasIn && isIn)
         {
-            var oldIndex = differenceSource.BinarySearch(old!, _search);
+            var oldIndex = working.BinarySearch(old!, _search);
             if (oldIndex < 0) return false;
-            var exactNewIndex = differenceSource.BinarySearch(value!, _search);
+            var exactNewIndex = working.BinarySearch(value!, _search);
             // A miss gives the insertion point with old still present; moving right, one slot is
             // taken by old itself, so the target is one less.
             var newIndex = exactNewIndex >= 0 ? exactNewIndex : ~exactNewIndex > oldIndex ? ~exactNewIndex - 1 : ~exactNewIndex;
@@ -94,7 +94,7 @@ public sealed class KeyedView<TKey, T> : ListSource<T>, IKeyedObserver<TKey, T>,
         }
         else if (wasIn)
         {
-            var index = differenceSource.BinarySearch(old!, _search);
+            var index = working.BinarySearch(old!, _search);
             if (index < 0) return false;
             Editor.RemoveAt(index);
         }

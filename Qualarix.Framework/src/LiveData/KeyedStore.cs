@@ -48,17 +48,17 @@ public sealed class KeyedStore<TKey, T, TOp> : IKeyedSource<TKey, T>, IAsyncDisp
         _key = key;
         _options = options ?? new KeyedStoreOptions<TKey, T, TOp>();
 
-        var keys = _options.KeyComparer ?? EqualityComparer<TKey>.Default;
+        var keyComparer = _options.KeyComparer ?? EqualityComparer<TKey>.Default;
         _valueComparer = _options.ValueComparer ?? EqualityComparer<T>.Default;
 
-        _confirmed = new Dictionary<TKey, T?>( keys );
-        _pending = new Dictionary<TKey, List<PendingEdit>>( keys );
-        _confirmedAt = new Dictionary<TKey, long>( keys );
-        _keyTicket = new Dictionary<TKey, long>( keys );
-        _batch = new Dictionary<TKey, (T?, T?)>( keys );
+        _confirmed = new Dictionary<TKey, T?>( keyComparer );
+        _pending = new Dictionary<TKey, List<PendingEdit>>( keyComparer );
+        _confirmedAt = new Dictionary<TKey, long>( keyComparer );
+        _keyTicket = new Dictionary<TKey, long>( keyComparer );
+        _batch = new Dictionary<TKey, (T?, T?)>( keyComparer );
 
         // The empty store starts at version 0, and the first published change becomes version 1.
-        _published = new KeyedSnapshot<TKey, T>( 0, ImmutableDictionary.Create<TKey, T>( keys, _valueComparer ) );
+        _published = new KeyedSnapshot<TKey, T>( 0, ImmutableDictionary.Create<TKey, T>( keyComparer, _valueComparer ) );
 
         Executor = new SerialExecutor( Publish, error => Error?.Invoke( this, new ListSourceErrorEventArgs( error ) ) );
 
@@ -471,7 +471,7 @@ public sealed class KeyedStore<TKey, T, TOp> : IKeyedSource<TKey, T>, IAsyncDisp
             if ( scope is not null && !scope.Contains( key ) ) continue;
 
             // 读取开始之前已经落库的改动已经在结果里, 不用再叠.
-            if ( edits.RemoveAll( pending => pending.PersistedAt is { } id && id <= mark ) == 0 ) continue;
+            if ( edits.RemoveAll( pending => pending.PersistedAt is { } persistedAt && persistedAt <= mark ) == 0 ) continue;
 
             if ( edits.Count == 0 ) _pending.Remove( key );
 

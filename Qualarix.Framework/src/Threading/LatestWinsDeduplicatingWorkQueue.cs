@@ -436,7 +436,7 @@ public sealed class LatestWinsDeduplicatingWorkQueue<T>
             var supersedeCurrentAfter = supersedingWorkItem?.SupersedeCurrentAfter
                 ?? (_currentRunWorkItem?.WhenThisItemIsSuperseded is { } policy
                     ? policy.CancellationDelay
-                    : (TimeSpan?)null);
+                    : null);
 
             if (_currentRunCts is null || supersedingWorkItem is null || supersedeCurrentAfter is not { } delay)
             {

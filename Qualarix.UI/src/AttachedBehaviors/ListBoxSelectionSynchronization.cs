@@ -319,8 +319,7 @@ public static class ListBoxSelectionSynchronization
         AttachCollectionChangedHandler(listBox, list);
         EnsureItemsSourceChangedHandler(listBox);
         ApplySynchronizedSelectionToControl(listBox, list);
-        var request = GetSharedAnchorRequest(list);
-        ApplySharedAnchorToListBox(listBox, request);
+        ApplySharedAnchorToListBox(listBox, GetSharedAnchorRequest(list));
     }
 
     /// <summary>
@@ -402,8 +401,7 @@ public static class ListBoxSelectionSynchronization
 
         if (e.NewValue is IList newSynchronizedItems)
         {
-            var request = GetSharedAnchorRequest(newSynchronizedItems);
-            ApplySharedAnchorToListBox(listBox, request);
+            ApplySharedAnchorToListBox(listBox, GetSharedAnchorRequest(newSynchronizedItems));
         }
     }
 
@@ -913,8 +911,7 @@ public static class ListBoxSelectionSynchronization
                     $"collectionAction={e.Action}");
                 // After resync, reapply the anchor because selecting items programmatically can
                 // move WPF's own anchor.
-                var request = GetSharedAnchorRequest(synchronizedItems);
-                ApplySharedAnchorToListBox(listBox, request);
+                ApplySharedAnchorToListBox(listBox, GetSharedAnchorRequest(synchronizedItems));
             });
     }
 
@@ -1221,8 +1218,7 @@ public static class ListBoxSelectionSynchronization
         // Selection is queued while the anchor is applied now; the anchor is skipped by
         // CanApplySharedAnchor if its item is not yet in Items.
         QueueSynchronizedSelectionApplication(listBox, synchronizedItems, priority);
-        var request = GetSharedAnchorRequest(synchronizedItems);
-        ApplySharedAnchorToListBox(listBox, request);
+        ApplySharedAnchorToListBox(listBox, GetSharedAnchorRequest(synchronizedItems));
     }
 
     private static void LogSelectionSynchronization(
